@@ -64,11 +64,12 @@ internal sealed class JsonBuf
     }
 
     /// <summary>Append an ASCII-only string as is.</summary>
-    public void Ascii(string s)
+    public JsonBuf Ascii(string s)
     {
         // Each char is cast to one byte, so the input must be pure ASCII or output corrupts.
         Ensure(s.Length);
         foreach (var c in s) _b[_n++] = (byte)c;
+        return this;
     }
 
     public void Long(long v) => Ascii(v.ToString(CultureInfo.InvariantCulture));
