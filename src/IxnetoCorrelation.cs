@@ -130,7 +130,7 @@ public sealed class IxnetoCorrelationHandler : DelegatingHandler
     /// <param name="headerName">
     /// Outgoing header to propagate. Defaults to <c>X-Correlation-Id</c>.
     /// </param>
-    public IxnetoCorrelationHandler(string headerName = "X-Correlation-Id") => _header = headerName;
+    public IxnetoCorrelationHandler(string headerName = "X-Correlation-Id") : base(new HttpClientHandler()) => _header = headerName;
 
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
