@@ -1077,7 +1077,7 @@ public sealed class IxnetoClient : IDisposable, IAsyncDisposable
     private (byte[] prefix, byte[] suffix) BuildEnvelope()
     {
         var resource = new List<KeyValuePair<string, object?>> { new("service.name", Config.Service) };
-        if (Config.Environment is not null) resource.Add(new("deployment.environment", Config.Environment));
+        if (Config.Environment is not null) resource.Add(new("deployment.environment.name", Config.Environment));
         if (Config.Version is not null) resource.Add(new("service.version", Config.Version));
         foreach (var kv in Config.Resource)
         {
