@@ -14,7 +14,7 @@ public class BeforeSendTests
         Assert.True(client.Flush());
 
         var rec = Assert.Single(gw.Records());
-        Assert.Equal("edited hello", rec.GetProperty("body").GetProperty("stringValue").GetString());
+        Assert.Equal("edited hello", rec.Body());
         Assert.Equal(13, rec.GetProperty("severityNumber").GetInt32());
         var attrs = rec.Attrs();
         Assert.True(Guid.TryParse(attrs["event_id"].GetString(), out _));
@@ -40,7 +40,7 @@ public class BeforeSendTests
         Assert.True(client.Flush());
 
         var rec = Assert.Single(gw.Records());
-        Assert.Equal("keep", rec.GetProperty("body").GetProperty("stringValue").GetString());
+        Assert.Equal("keep", rec.Body());
         Assert.Equal(hookThrows, diags.Any(d => d.Category == "before_send"));
     }
 
@@ -54,7 +54,7 @@ public class BeforeSendTests
         Assert.True(client.Flush());
 
         var rec = Assert.Single(gw.Records());
-        Assert.Equal(text, rec.GetProperty("body").GetProperty("stringValue").GetString());
+        Assert.Equal(text, rec.Body());
         Assert.Equal(text, rec.Str("s"));
         Assert.True(rec.Attrs()["seen"].GetBoolean());
     }

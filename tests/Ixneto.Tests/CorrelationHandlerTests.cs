@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-
 namespace Ixneto.Tests;
 
 public class CorrelationHandlerTests
@@ -8,25 +5,8 @@ public class CorrelationHandlerTests
     [Fact]
     public async Task CopiesTheScopeIdOntoOutboundRequests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var url = $"http://127.0.0.1:{port}/x";
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var seen = new List<string?>();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                var ctx = await listener.GetContextAsync();
-                lock (seen) seen.Add(ctx.Request.Headers["X-Correlation-Id"]);
-                ctx.Response.Close();
-            }
-        });
-
+        using var server = new LocalServer("X-Correlation-Id");
+        var url = server.Url + "/x";
         using var http = new HttpClient(new IxnetoCorrelationHandler());
         using (IxnetoCorrelation.Begin("abc"))
         {
@@ -37,6 +17,6 @@ public class CorrelationHandlerTests
         }
         (await http.GetAsync(url)).EnsureSuccessStatusCode();
 
-        Assert.Equal(new[] { "abc", "mine", null }, seen);
+        Assert.Equal(new[] { "abc", "mine", null }, server.Seen.Select(s => s.Header));
     }
 }

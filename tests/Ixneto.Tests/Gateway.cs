@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Ixneto.Internal;
@@ -7,29 +8,32 @@ using Ixneto.Internal;
 namespace Ixneto.Tests;
 
 /// <summary>
-/// Recording HttpMessageHandler: keeps every request the client sends and answers with the
-/// scripted replies in order, then 200.
+/// Recording HttpMessageHandler: keeps every request the client sends and answers with
+/// <see cref="Respond"/> (request index, body), 200 when it gives null, or never when it hangs.
 /// </summary>
 internal sealed class Gateway : HttpMessageHandler
 {
-    public readonly List<(HttpRequestMessage Request, string Body)> Requests = new();
-    public readonly Queue<Func<HttpResponseMessage>> Replies = new();
+    public readonly List<(HttpRequestMessage Request, string Body, bool Gzip)> Requests = new();
+    public Func<int, string, HttpResponseMessage?> Respond = (_, _) => null;
+    public bool Hang;
 
-    public static Func<HttpResponseMessage> Status(int code, string body = "") =>
-        () => new HttpResponseMessage((HttpStatusCode)code) { Content = new StringContent(body) };
+    public static HttpResponseMessage Status(int code, string body = "") =>
+        new((HttpStatusCode)code) { Content = new StringContent(body) };
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         var raw = await request.Content!.ReadAsByteArrayAsync(ct);
-        if (request.Content.Headers.ContentEncoding.Contains("gzip"))
-            raw = new GZipStream(new MemoryStream(raw), CompressionMode.Decompress).ReadAllBytes();
-        Func<HttpResponseMessage>? reply;
+        var gzip = request.Content.Headers.ContentEncoding.Contains("gzip");
+        if (gzip) raw = new GZipStream(new MemoryStream(raw), CompressionMode.Decompress).ReadAllBytes();
+        var body = Encoding.UTF8.GetString(raw);
+        int index;
         lock (Requests)
         {
-            Requests.Add((request, Encoding.UTF8.GetString(raw)));
-            Replies.TryDequeue(out reply);
+            index = Requests.Count;
+            Requests.Add((request, body, gzip));
         }
-        return reply?.Invoke() ?? new HttpResponseMessage(HttpStatusCode.OK);
+        if (Hang) await Task.Delay(Timeout.Infinite, ct);
+        return Respond(index, body) ?? new HttpResponseMessage(HttpStatusCode.OK);
     }
 
     /// <summary>Log records of every request, in sending order.</summary>
@@ -40,6 +44,9 @@ internal sealed class Gateway : HttpMessageHandler
                 .GetProperty("resourceLogs")[0].GetProperty("scopeLogs")[0].GetProperty("logRecords")
                 .EnumerateArray()).ToList();
     }
+
+    /// <summary>Number of log records in each request, in sending order.</summary>
+    public IEnumerable<int> RecordCounts() => Requests.Select(r => r.Body.Split("\"severityNumber\"").Length - 1);
 
     /// <summary>A client wired to this gateway, with a key and a loopback endpoint unless the
     /// environment says otherwise.</summary>
@@ -52,12 +59,50 @@ internal sealed class Gateway : HttpMessageHandler
     }
 }
 
+/// <summary>
+/// An HttpListener on a free port of 127.0.0.1 that records each request's path and one header,
+/// and answers 200.
+/// </summary>
+internal sealed class LocalServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    public readonly List<(string Path, string? Header)> Seen = new();
+    public readonly string Url;
+
+    public LocalServer(string header)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _listener.Prefixes.Add(Url + "/");
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                var ctx = await _listener.GetContextAsync();
+                lock (Seen) Seen.Add((ctx.Request.Url!.AbsolutePath, ctx.Request.Headers[header]));
+                ctx.Response.Close();
+            }
+        });
+    }
+
+    public void Dispose() => _listener.Close();
+}
+
 internal static class Json
 {
     /// <summary>Attributes of a record or resource as key to the AnyValue's single member.</summary>
-    public static Dictionary<string, JsonElement> Attrs(this JsonElement e) =>
-        e.GetProperty("attributes").EnumerateArray().ToDictionary(
-            a => a.GetProperty("key").GetString()!, a => a.GetProperty("value").EnumerateObject().First().Value);
+    public static Dictionary<string, JsonElement> Attrs(this JsonElement e)
+    {
+        var d = new Dictionary<string, JsonElement>();
+        foreach (var a in e.GetProperty("attributes").EnumerateArray())
+            d[a.GetProperty("key").GetString()!] = a.GetProperty("value").EnumerateObject().First().Value;
+        return d;
+    }
+
+    public static string Body(this JsonElement record) => record.GetProperty("body").GetProperty("stringValue").GetString()!;
 
     public static string Str(this JsonElement e, string key) => e.Attrs()[key].GetString()!;
 
