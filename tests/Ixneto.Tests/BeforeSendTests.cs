@@ -55,7 +55,7 @@ public class BeforeSendTests
 
         var rec = Assert.Single(gw.Records());
         Assert.Equal(text, rec.Body());
-        Assert.Equal(text, rec.Str("s"));
+        Assert.Equal(text, rec.Attrs()["s"].GetString());
         Assert.True(rec.Attrs()["seen"].GetBoolean());
     }
 }

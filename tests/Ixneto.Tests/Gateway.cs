@@ -104,8 +104,6 @@ internal static class Json
 
     public static string Body(this JsonElement record) => record.GetProperty("body").GetProperty("stringValue").GetString()!;
 
-    public static string Str(this JsonElement e, string key) => e.Attrs()[key].GetString()!;
-
     public static byte[] ReadAllBytes(this Stream s)
     {
         var ms = new MemoryStream();
