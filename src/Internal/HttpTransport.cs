@@ -81,7 +81,7 @@ internal static class HttpTransport
             // Set only with a CA file; wrapping a plain X509Certificate costs a copy per
             // handshake.
             handler.SslOptions.RemoteCertificateValidationCallback = (_, cert, chain, errors) =>
-                trust.Validate(cert as X509Certificate2 ?? (cert == null ? null : new X509Certificate2(cert)), errors);
+                trust.Validate(cert as X509Certificate2 ?? (cert == null ? null : new X509Certificate2(cert)), chain, errors);
         }
         return handler;
     }
@@ -138,7 +138,7 @@ internal sealed class CaTrust
         return trust;
     }
 
-    public bool Validate(X509Certificate2? cert, SslPolicyErrors errors)
+    public bool Validate(X509Certificate2? cert, X509Chain? presented, SslPolicyErrors errors)
     {
         // Chains the system already trusts pass without the custom roots.
         if (errors == SslPolicyErrors.None) return true;
@@ -151,6 +151,8 @@ internal sealed class CaTrust
         // below does the real acceptance.
         chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
         chain.ChainPolicy.ExtraStore.AddRange(_roots);
+        // The intermediates the server sent in the handshake link its certificate to a root.
+        if (presented != null) chain.ChainPolicy.ExtraStore.AddRange(presented.ChainPolicy.ExtraStore);
         if (!chain.Build(cert)) return false;
         var top = chain.ChainElements[chain.ChainElements.Count - 1].Certificate;
         // The chain is trusted only when it ends at one of the configured roots.

@@ -9,7 +9,7 @@ namespace Ixneto.Internal;
 /// </summary>
 internal static class TraceContext
 {
-    private static bool _resolved;
+    private static volatile bool _resolved;
     private static PropertyInfo? _current, _idFormat, _traceIdProp, _spanIdProp;
     private static MethodInfo? _traceHex, _spanHex;
     private static Func<object?>? _currentGetter;
@@ -36,7 +36,7 @@ internal static class TraceContext
         traceId = null; spanId = null;
         try
         {
-            // _resolved is set before the lookups and never reset, so a failed lookup is not
+            // _resolved is set after the lookups and never reset, so a failed lookup is not
             // retried. Concurrent first callers may each run Resolve.
             if (!_resolved) Resolve();
             if (_currentGetter is null) return false;
@@ -55,7 +55,6 @@ internal static class TraceContext
 
     private static void Resolve()
     {
-        _resolved = true;
         try
         {
             var t = Type.GetType("System.Diagnostics.Activity, System.Diagnostics.DiagnosticSource", false);
@@ -74,6 +73,7 @@ internal static class TraceContext
             _currentGetter = (Func<object?>)Delegate.CreateDelegate(typeof(Func<object?>), get);
         }
         catch { _currentGetter = null; }
+        finally { _resolved = true; }
     }
 
     public static bool IsHex(string? s, int len)

@@ -1,6 +1,9 @@
 using System.IO.Compression;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using Ixneto.Internal;
@@ -89,6 +92,73 @@ internal sealed class LocalServer : IDisposable
     }
 
     public void Dispose() => _listener.Close();
+}
+
+/// <summary>
+/// A TLS server on a free port of 127.0.0.1 whose certificate is issued by an intermediate under
+/// a fresh root; the handshake sends the intermediate, and only the root is written to
+/// <see cref="RootPem"/>. Answers each request with 200 and counts it.
+/// </summary>
+internal sealed class TlsServer : IDisposable
+{
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    public readonly string RootPem = Path.GetTempFileName();
+    public readonly string Url;
+    public int Served;
+
+    public TlsServer()
+    {
+        var root = Cert("root", null);
+        var intermediate = Cert("intermediate", root);
+        var context = SslStreamCertificateContext.Create(Cert(null, intermediate), new X509Certificate2Collection(intermediate), offline: true);
+        File.WriteAllText(RootPem, root.ExportCertificatePem());
+        _listener.Start();
+        Url = "https://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port;
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var tcp = await _listener.AcceptTcpClientAsync();
+                try
+                {
+                    using var tls = new SslStream(tcp.GetStream());
+                    await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificateContext = context });
+                    var head = "";
+                    while (!head.EndsWith("\r\n\r\n")) head += (char)tls.ReadByte();
+                    var length = int.Parse(head.Split("Content-Length: ")[1].Split('\r')[0]);
+                    await tls.ReadExactlyAsync(new byte[length]);
+                    Interlocked.Increment(ref Served);
+                    await tls.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+                }
+                catch (Exception) { }
+            }
+        });
+    }
+
+    /// <summary>A CA certificate named <paramref name="ca"/>, or with a null name the server's own
+    /// for 127.0.0.1, signed by <paramref name="issuer"/> or self-signed.</summary>
+    private static X509Certificate2 Cert(string? ca, X509Certificate2? issuer)
+    {
+        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest("CN=" + (ca ?? "127.0.0.1"), key, HashAlgorithmName.SHA256);
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(ca != null, false, 0, true));
+        if (ca == null)
+        {
+            var san = new SubjectAlternativeNameBuilder();
+            san.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(san.Build());
+        }
+        var from = DateTimeOffset.UtcNow.AddDays(-1);
+        return issuer == null
+            ? request.CreateSelfSigned(from, from.AddDays(30))
+            : request.Create(issuer, from, from.AddDays(30), RandomNumberGenerator.GetBytes(8)).CopyWithPrivateKey(key);
+    }
+
+    public void Dispose()
+    {
+        _listener.Stop();
+        File.Delete(RootPem);
+    }
 }
 
 internal static class Json

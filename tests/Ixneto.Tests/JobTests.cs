@@ -200,6 +200,16 @@ public class JobTests
         Assert.Contains(diags, d => d.Category == "config" && d.Message.Contains("CaFile"));
         Assert.Equal(("/v1/logs", "Bearer k"), Assert.Single(server.Seen));
 
+        using var tls = new TlsServer();
+        env["IXNETO_ENDPOINT"] = tls.Url;
+        hooks.Delay = (_, _) => Task.CompletedTask;
+        using (var client = new IxnetoClient(new IxnetoOptions { CaFile = tls.RootPem, UseProxy = false }, hooks))
+        {
+            client.Info("x");
+            Assert.True(client.Flush());
+            Assert.Equal((1L, 1), (client.GetStats().SentRecords, tls.Served));
+        }
+
         var gw = new Gateway();
         using var viaFactory = new Gateway().Client(new IxnetoOptions { HttpHandlerFactory = () => gw }, tweak: h => h.Handler = null);
         viaFactory.Info("y");
