@@ -70,7 +70,7 @@ public sealed class IxnetoClient : IDisposable, IAsyncDisposable
     private long _batchOutstandingBytes;
 
     // ----- logging-thread scratch -----
-    private static readonly DateTime EpochUtc = new(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    private static readonly DateTime EpochUtc = DateTime.UnixEpoch;
     private static readonly AsyncLocal<bool> InSdk = new();
     [ThreadStatic] private static Internal.JsonBuf? t_buf;
     [ThreadStatic] private static Internal.AttrSink? t_sink;
@@ -174,8 +174,8 @@ public sealed class IxnetoClient : IDisposable, IAsyncDisposable
     public void Log(IxnetoLevel level, string? message, IEnumerable<KeyValuePair<string, object?>>? attributes = null,
                     Exception? exception = null, string? loggerName = null, DateTimeOffset? timestamp = null)
     {
-        // Levels above 5 fall outside the severity tables and are dropped.
-        if (!_active || level < Config.MinLevel || (int)level > 5) return;
+        // Levels above Fatal fall outside the severity tables and are dropped.
+        if (!_active || level < Config.MinLevel || level > IxnetoLevel.Fatal) return;
         // InSdk is set on SDK threads and during OnError callbacks, and t_busy is set while this
         // thread is already inside Log. Either one means the record would re-enter the SDK, so it
         // is dropped.
@@ -221,7 +221,7 @@ public sealed class IxnetoClient : IDisposable, IAsyncDisposable
         b.Long(LevelInfo.SeverityNumber(level));
         b.Ascii(",\"severityText\":\"").Ascii(LevelInfo.SeverityText(level));
         b.Ascii("\",\"body\":{\"stringValue\":");
-        b.Str(Internal.Limits.Truncate(message ?? string.Empty, 32768));
+        b.Str(Internal.Limits.Truncate(message ?? string.Empty, Internal.Limits.MaxBodyBytes));
         b.Ascii("},\"attributes\":[");
 
         sink.Begin(b, Config.RedactKeys);
@@ -319,7 +319,7 @@ public sealed class IxnetoClient : IDisposable, IAsyncDisposable
         b.Ascii("\",\"severityNumber\":").Long(LevelInfo.SeverityNumber(lvl));
         b.Ascii(",\"severityText\":\"").Ascii(LevelInfo.SeverityText(lvl));
         b.Ascii("\",\"body\":{\"stringValue\":");
-        b.Str(Internal.Limits.Truncate(result.Message ?? string.Empty, 32768));
+        b.Str(Internal.Limits.Truncate(result.Message ?? string.Empty, Internal.Limits.MaxBodyBytes));
         b.Ascii("},\"attributes\":[");
         var sink = new Internal.AttrSink();
         sink.Begin(b, Config.RedactKeys);

@@ -111,7 +111,7 @@ internal sealed class AttrSink
             // Depth limit: once three key segments are reached, anything non-scalar is flattened
             // to a JSON string, e.g. a.b.c keeps its dictionary as text. 8256 caps the serialized
             // form before Truncate cuts it to 8192.
-            if (segments >= 3) { EmitString(key, JsonLite.Serialize(value, 8256)); return; }
+            if (segments >= Limits.MaxFlattenSegments) { EmitString(key, JsonLite.Serialize(value, 8256)); return; }
             if (value is IDictionary dict)
             {
                 foreach (DictionaryEntry de in dict)
@@ -185,7 +185,7 @@ internal sealed class AttrSink
         if (_overflowed) { Dropped++; return false; }
         // On overflow the last emitted attribute is rolled back to make room for the
         // sdk.attributes_dropped marker, so a record never holds more than 124 attributes.
-        if (Count >= 124) { _b.Truncate(_lastStart); Count--; Dropped += 2; _overflowed = true; return false; }
+        if (Count >= Limits.MaxAttributes) { _b.Truncate(_lastStart); Count--; Dropped += 2; _overflowed = true; return false; }
         // Start offset recorded before the comma so Truncate removes the separator too.
         _lastStart = _b.Length;
         if (Count > 0) _b.Byte((byte)',');
@@ -199,7 +199,7 @@ internal sealed class AttrSink
     public void EmitString(string key, string value)
     {
         if (!Open(key)) return;
-        _b.Ascii("{\"stringValue\":"); _b.Str(Limits.Truncate(value, 8192)); _b.Byte((byte)'}');
+        _b.Ascii("{\"stringValue\":"); _b.Str(Limits.Truncate(value, Limits.MaxStringValueBytes)); _b.Byte((byte)'}');
         Close();
     }
 

@@ -19,7 +19,7 @@ internal sealed class JsonBuf
     /// <summary>
     /// The initial capacity is not validated and must be positive.
     /// </summary>
-    public JsonBuf(int capacity = 1024) => _b = new byte[capacity];
+    public JsonBuf(int capacity = InitialCapacity) => _b = new byte[capacity];
 
     public int Length => _n;
 
