@@ -328,8 +328,8 @@ public sealed class IxnetoClient : IDisposable, IAsyncDisposable
         foreach (var kv in result.Attributes) sink.AddTop(kv.Key, kv.Value);
         sink.Finish();
         b.Byte((byte)']');
-        if (obj.TryGetValue("traceId", out var t0) && t0 is string t0s) b.Ascii(",\"traceId\":\"").Ascii(Hex(t0s)).Byte((byte)'"');
-        if (obj.TryGetValue("spanId", out var s1) && s1 is string s1s) b.Ascii(",\"spanId\":\"").Ascii(Hex(s1s)).Byte((byte)'"');
+        if (obj.TryGetValue("traceId", out var tidv) && tidv is string tid) b.Ascii(",\"traceId\":\"").Ascii(Hex(tid)).Byte((byte)'"');
+        if (obj.TryGetValue("spanId", out var sidv) && sidv is string sid) b.Ascii(",\"spanId\":\"").Ascii(Hex(sid)).Byte((byte)'"');
         b.Byte((byte)'}');
         return b.ToArray();
     }
@@ -923,15 +923,15 @@ public sealed class IxnetoClient : IDisposable, IAsyncDisposable
             ms.Write(recs[i], 0, recs[i].Length);
         }
         ms.Write(_suffix, 0, _suffix.Length);
-        var raw2 = ms.ToArray();
+        var body = ms.ToArray();
         // Bodies under 1024 bytes are sent uncompressed, since gzip overhead would outweigh the
         // saving.
-        if (raw2.Length < GzipThreshold) return new Encoded { Body = raw2 };
-        var gz = new MemoryStream(raw2.Length / 4 + 64);
+        if (body.Length < GzipThreshold) return new Encoded { Body = body };
+        var gz = new MemoryStream(body.Length / 4 + 64);
         // The GZipStream must be disposed before ToArray so its final block and trailer are
         // written. leaveOpen keeps gz readable.
         using (var g = new System.IO.Compression.GZipStream(gz, System.IO.Compression.CompressionLevel.Fastest, leaveOpen: true))
-            g.Write(raw2, 0, raw2.Length);
+            g.Write(body, 0, body.Length);
         return new Encoded { Body = gz.ToArray(), Gzip = true };
     }
 
@@ -1000,8 +1000,8 @@ public sealed class IxnetoClient : IDisposable, IAsyncDisposable
             if (h.Delta is { } d) return d < TimeSpan.Zero ? TimeSpan.Zero : d;
             if (h.Date is { } date)
             {
-                var d2 = date - _h.UtcNow();
-                return d2 < TimeSpan.Zero ? TimeSpan.Zero : d2;
+                var untilDate = date - _h.UtcNow();
+                return untilDate < TimeSpan.Zero ? TimeSpan.Zero : untilDate;
             }
             return null;
         }

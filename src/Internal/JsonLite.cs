@@ -83,10 +83,10 @@ internal static class JsonLite
                 }
                 sb.Append('}');
             }
-            else if (v is IEnumerable<KeyValuePair<string, object?>> ro)
+            else if (v is IEnumerable<KeyValuePair<string, object?>> pairs)
             {
                 sb.Append('{');
-                foreach (var kv in ro)
+                foreach (var kv in pairs)
                 {
                     if (n++ >= MaxElements) break;
                     if (sb.Length > max) break;
@@ -97,10 +97,10 @@ internal static class JsonLite
                 }
                 sb.Append('}');
             }
-            else if (v is IEnumerable en0)
+            else if (v is IEnumerable items)
             {
                 sb.Append('[');
-                foreach (var x in en0)
+                foreach (var x in items)
                 {
                     if (n++ >= MaxElements) break;
                     if (sb.Length > max) break;

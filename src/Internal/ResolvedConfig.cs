@@ -49,37 +49,37 @@ internal sealed class ResolvedConfig
         var c = new ResolvedConfig { OnError = o.OnError, FlushOnProcessExit = o.FlushOnProcessExit, BeforeSend = o.BeforeSend, HttpHandlerFactory = o.HttpHandlerFactory };
         c.Correlation = ResolveCorrelation(o, h.GetEnv);
         // Explicit options always win over environment variables, and blank values count as unset.
-        c.ApiKey = O(o.ApiKey, "IXNETO_INGEST_KEY");
-        c.Debug = B(o.Debug, "IXNETO_DEBUG", false);
+        c.ApiKey = Text(o.ApiKey, "IXNETO_INGEST_KEY");
+        c.Debug = Flag(o.Debug, "IXNETO_DEBUG", false);
         // A missing Enabled leaves the environment to decide. Enabled=true forces on even when
         // IXNETO_DISABLED is set.
-        bool disabled = B(o.Enabled is null ? null : (o.Enabled == false), "IXNETO_DISABLED", false);  // Enabled:=false disables everything, endpoint or not
-        c.Service = O(o.Service, "IXNETO_SERVICE", "OTEL_SERVICE_NAME") ?? ProcessName();
-        c.CaFile = O(o.CaFile, "IXNETO_CA_FILE");
-        c.Proxy = O(o.Proxy);
+        bool disabled = Flag(o.Enabled is null ? null : (o.Enabled == false), "IXNETO_DISABLED", false);  // Enabled:=false disables everything, endpoint or not
+        c.Service = Text(o.Service, "IXNETO_SERVICE", "OTEL_SERVICE_NAME") ?? ProcessName();
+        c.CaFile = Text(o.CaFile, "IXNETO_CA_FILE");
+        c.Proxy = Text(o.Proxy);
         c.UseProxy = o.UseProxy ?? true;
-        c.Environment = O(o.Environment, "IXNETO_ENVIRONMENT");
-        c.Version = O(o.Version, "IXNETO_SERVICE_VERSION");
+        c.Environment = Text(o.Environment, "IXNETO_ENVIRONMENT");
+        c.Version = Text(o.Version, "IXNETO_SERVICE_VERSION");
 
         // A cast integer outside the enum is rejected and falls back to info. The environment is
         // not consulted in that case.
         if (o.MinLevel is { } ml && Enum.IsDefined(typeof(IxnetoLevel), ml)) c.MinLevel = ml;
         else if (o.MinLevel is { }) warn("config:minLevel", "MinLevel is not a valid level; using info");
-        else if (Env("IXNETO_MIN_LEVEL") is { } ml2)
+        else if (Env("IXNETO_MIN_LEVEL") is { } envLevel)
         {
-            if (LevelInfo.TryParse(ml2, out var lv)) c.MinLevel = lv;
+            if (LevelInfo.TryParse(envLevel, out var lv)) c.MinLevel = lv;
             else warn("config:minLevel", "IXNETO_MIN_LEVEL is not one of trace|debug|info|warn|error|fatal; using info");
         }
-        c.BatchSize = Int(I(o.BatchSize, "IXNETO_BATCH_SIZE", "BatchSize", 512, 1));
-        c.FlushIntervalMs = Int(I(o.FlushIntervalMs, "IXNETO_FLUSH_INTERVAL_MS", "FlushIntervalMs", 1000, 1));
-        c.MaxQueueRecords = Int(I(o.MaxQueueRecords, "IXNETO_MAX_QUEUE_RECORDS", "MaxQueueRecords", 10000, 1));
+        c.BatchSize = Int(Number(o.BatchSize, "IXNETO_BATCH_SIZE", "BatchSize", 512, 1));
+        c.FlushIntervalMs = Int(Number(o.FlushIntervalMs, "IXNETO_FLUSH_INTERVAL_MS", "FlushIntervalMs", 1000, 1));
+        c.MaxQueueRecords = Int(Number(o.MaxQueueRecords, "IXNETO_MAX_QUEUE_RECORDS", "MaxQueueRecords", 10000, 1));
         // This stays a long and is not clamped, because byte totals may exceed int range.
-        c.MaxQueueBytes = I(o.MaxQueueBytes, "IXNETO_MAX_QUEUE_BYTES", "MaxQueueBytes", 8388608, 1);
-        c.MaxBatchBytes = Int(I(o.MaxBatchBytes, "IXNETO_MAX_BATCH_BYTES", "MaxBatchBytes", 1048576, 1));
-        c.RequestTimeoutMs = Int(I(o.RequestTimeoutMs, "IXNETO_REQUEST_TIMEOUT_MS", "RequestTimeoutMs", 10000, 1));
+        c.MaxQueueBytes = Number(o.MaxQueueBytes, "IXNETO_MAX_QUEUE_BYTES", "MaxQueueBytes", 8388608, 1);
+        c.MaxBatchBytes = Int(Number(o.MaxBatchBytes, "IXNETO_MAX_BATCH_BYTES", "MaxBatchBytes", 1048576, 1));
+        c.RequestTimeoutMs = Int(Number(o.RequestTimeoutMs, "IXNETO_REQUEST_TIMEOUT_MS", "RequestTimeoutMs", 10000, 1));
         // The minimum here is 0, so retries can be turned off entirely.
-        c.MaxRetries = Int(I(o.MaxRetries, "IXNETO_MAX_RETRIES", "MaxRetries", 6, 0));
-        c.ShutdownTimeoutMs = Int(I(o.ShutdownTimeoutMs, "IXNETO_SHUTDOWN_TIMEOUT_MS", "ShutdownTimeoutMs", 5000, 1));
+        c.MaxRetries = Int(Number(o.MaxRetries, "IXNETO_MAX_RETRIES", "MaxRetries", 6, 0));
+        c.ShutdownTimeoutMs = Int(Number(o.ShutdownTimeoutMs, "IXNETO_SHUTDOWN_TIMEOUT_MS", "ShutdownTimeoutMs", 5000, 1));
 
         if (o.RedactKeys is not null)
         {
@@ -101,8 +101,8 @@ internal sealed class ResolvedConfig
         }
         // The endpoint and key are checked only when not disabled, so a disabled setup never
         // records a DisabledReason.
-        var endpoint = O(o.Endpoint, "IXNETO_ENDPOINT");
-        bool allowInsecure = B(o.AllowInsecure, "IXNETO_ALLOW_INSECURE", false);
+        var endpoint = Text(o.Endpoint, "IXNETO_ENDPOINT");
+        bool allowInsecure = Flag(o.AllowInsecure, "IXNETO_ALLOW_INSECURE", false);
         if (c.ApiKey is null)
         {
             c.Enabled = false;
@@ -137,7 +137,7 @@ internal sealed class ResolvedConfig
             catch { return null; }
         }
 
-        string? O(string? explicitValue, params string[] envNames)
+        string? Text(string? explicitValue, params string[] envNames)
         {
             if (!string.IsNullOrWhiteSpace(explicitValue)) return explicitValue.Trim();
             foreach (var envName in envNames)
@@ -145,7 +145,7 @@ internal sealed class ResolvedConfig
             return null;
         }
 
-        bool B(bool? explicitValue, string env, bool def)
+        bool Flag(bool? explicitValue, string env, bool def)
         {
             if (explicitValue is { } given) return given;
             var raw = Env(env);
@@ -162,7 +162,7 @@ internal sealed class ResolvedConfig
             }
         }
 
-        long I(long? explicitValue, string env, string name, long def, long min)
+        long Number(long? explicitValue, string env, string name, long def, long min)
         {
             if (explicitValue is { } given)
             {
