@@ -33,7 +33,7 @@ internal sealed class ResolvedConfig
     public bool UseProxy = true;
     public List<KeyValuePair<string, object?>> Resource = new();
     public KeyValuePair<string, object?>[] Attributes = Array.Empty<KeyValuePair<string, object?>>();
-    public Func<IxnetoEvent, IxnetoEvent>? BeforeSend;
+    public Func<IxnetoEvent, IxnetoEvent?>? BeforeSend;
     public Func<HttpMessageHandler>? HttpHandlerFactory;
     public Action<IxnetoDiagnostic>? OnError;
     public IxnetoCorrelationSettings Correlation = null!;
@@ -53,7 +53,7 @@ internal sealed class ResolvedConfig
         c.Debug = Flag(o.Debug, "IXNETO_DEBUG", false);
         // A missing Enabled leaves the environment to decide. Enabled=true forces on even when
         // IXNETO_DISABLED is set.
-        bool disabled = Flag(o.Enabled is null ? null : (o.Enabled == false), "IXNETO_DISABLED", false);  // Enabled:=false disables everything, endpoint or not
+        bool disabled = Flag(!o.Enabled, "IXNETO_DISABLED", false);  // Enabled=false disables everything, endpoint or not
         c.Service = Text(o.Service, "IXNETO_SERVICE", "OTEL_SERVICE_NAME") ?? ProcessName();
         c.CaFile = Text(o.CaFile, "IXNETO_CA_FILE");
         c.Proxy = Text(o.Proxy);

@@ -8,7 +8,7 @@ internal enum ScalarKind { None, String, Int, Double, Bool }
 internal static class Scalars
 {
     // Decides how a value is encoded.
-    public static ScalarKind Classify(object v, out long l, out double d, out string s)
+    public static ScalarKind Classify(object v, out long l, out double d, out string? s)
     {
         // Outputs are cleared first so every path, including None, leaves l, d and s defined.
         l = 0; d = 0; s = null;
@@ -53,7 +53,7 @@ internal static class Scalars
         }
     }
 
-    private static ScalarKind Dbl(double x, out double d, out string s)
+    private static ScalarKind Dbl(double x, out double d, out string? s)
     {
         d = x; s = null;
         // NaN and infinities have no plain numeric encoding, so they travel as invariant text such
